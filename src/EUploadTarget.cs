@@ -1,0 +1,11 @@
+namespace SolviLix.AppManagement
+{
+    public enum EUploadTarget
+    {
+        Release,
+        Patch,
+        Nightly,
+        Pdb,
+        File
+    }
+}
