@@ -43,7 +43,7 @@ namespace SolviLix.AppManagement {
                     var fileBytes = await File.ReadAllBytesAsync(_filePath);
                     var fileSize = fileBytes.Length;
 
-                    RestClient client = new RestClient("https://backend.uploads.example");
+                    RestClient client = new RestClient(StaticLib.UploadUrl);
                     client.Authenticator = new JwtAuthenticator(_uploadManager.Token);
 
                     string relativePath = Path.GetRelativePath(_sourceDir, _filePath);

@@ -2,11 +2,10 @@ using Newtonsoft.Json;
 using RestSharp;
 using RestSharp.Authenticators;
 using SharedLib.Data.WebHelper;
-using SharedLib.Extensions;
-using SharedLib.Util;
 using System.IO.Compression;
 using Util;
 using Zstd.Net;
+using Zstandard.Net;
 using Directory = System.IO.Directory;
 using Path = System.IO.Path;
 
@@ -135,8 +134,8 @@ namespace SolviLix.AppManagement.Download
 		{
 			Logger.Log(Id + ": Download file from " + relFileUrl + " and save to: " + filePath + " | with _bytesWritten: " + _bytesWritten);
 
-            var client = new RestClient("https://backend.example");
-            var request = new RestRequest("/api/download/fwesi", Method.Get);
+            var client = new RestClient(SolviLix.Util.StaticLib.BackendUrl);
+            var request = new RestRequest("/api/download/fwesi", Method.GET);
             request.AddParameter("relativePath", relFileUrl);
 
             request.AddHeader("Range", "bytes=" + _bytesWritten + "-");
