@@ -319,6 +319,7 @@ public class ProcessManager
 
             ActiveManagerOnProcessFinished(this, result);
         }
+        else ActiveManagerOnProcessFinished(this, HelperProcessStatus.Failed(EHelperProcessStatus.GatherMetadata));
     }
 
     private void BackgroundCreatePatch(object? sender, DoWorkEventArgs e)
@@ -346,6 +347,7 @@ public class ProcessManager
 
             ActiveManagerOnProcessFinished(this, result);
         }
+        else ActiveManagerOnProcessFinished(this, HelperProcessStatus.Failed(EHelperProcessStatus.CreatePatch));
     }
 
     private void BackgroundCompressDir(object? sender, DoWorkEventArgs e)
@@ -380,8 +382,9 @@ public class ProcessManager
 
         manager.ProcessFailed += ActiveManagerOnProcessFailed;
         manager.StartDownloadDirectory(info.WebUrl!, info.LocalInstallDir!, false, info.FreeDiskSpace ?? -1);
+        if (manager.ShouldCancel) ProcessStatus.ActiveProcessStatus = EHelperProcessStatus.Canceled;
 
-        if (ProcessStatus.ActiveProcessStatus == EHelperProcessStatus.Canceled)
+        if (ProcessStatus.ActiveProcessStatus is EHelperProcessStatus.Canceled or EHelperProcessStatus.MissingDiskSpace)
         {
             OnProcessFinished();
         }
@@ -390,7 +393,7 @@ public class ProcessManager
             var result = new HelperProcessStatus(true, EHelperProcessStatus.Failed, ProcessStatus.Msg);
             ActiveManagerOnProcessFinished(this, result);
         }
-        else
+        else if (ProcessStatus.ProcessCompleted)
         {
             var result =
                 new HelperProcessStatus(true, EHelperProcessStatus.Download, "Download successful");
@@ -413,10 +416,11 @@ public class ProcessManager
         InitiateNewProcess(EHelperProcessStatus.Download);
 
         manager.ContinueDownloadDirectory(info.LocalInstallDir!, false);
+        if (manager.ShouldCancel) ProcessStatus.ActiveProcessStatus = EHelperProcessStatus.Canceled;
 
         if (ProcessStatus.ActiveProcessStatus == EHelperProcessStatus.Canceled)
             OnProcessFinished();
-        else
+        else if (ProcessStatus.ProcessCompleted)
         {
             var result =
                 new HelperProcessStatus(true, EHelperProcessStatus.Download, "Download successful");
@@ -434,6 +438,12 @@ public class ProcessManager
         InitiateNewProcess(EHelperProcessStatus.Idle);
 
         manager.StartPatch(patchPath);
+        if (manager.ShouldCancel)
+        {
+            ProcessStatus.ActiveProcessStatus = EHelperProcessStatus.Canceled;
+            OnProcessFinished();
+            return;
+        }
 
         var result = new HelperProcessStatus(true, EHelperProcessStatus.Idle, "Update successful");
 
@@ -462,6 +472,7 @@ public class ProcessManager
         {
             activeManager.ProcessStarted += ActiveManagerOnProcessStarted;
             activeManager.ProcessUpdate += ActiveManagerOnProcessUpdate;
+            activeManager.ProcessFinished += ActiveManagerOnProcessFinished;
         }
     }
 

@@ -200,6 +200,9 @@ namespace SolviLix.AppManagement.Download
 
                 else
                 {
+                    _sourceDir = DownloadInfo.DownloadUrl;
+                    _freeSpace = -1;
+                    _stopwatch = Stopwatch.StartNew();
                     TaskFinished += ManifestDownloadFinished;
                 }
 
@@ -363,6 +366,7 @@ namespace SolviLix.AppManagement.Download
             if (_manifest == null)
             {
                 Logger.LogError("Failed to load manifest!");
+                OnProcessFinished(HelperProcessStatus.Failed(EHelperProcessStatus.DownloadingFailed));
                 return;
             }
 

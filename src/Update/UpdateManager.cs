@@ -70,6 +70,7 @@ namespace SolviLix.AppManagement.Update
             {
                 Logger.Log("Start Patch Download to " + _localPatchDir);
                 StartNextPatchFromPatchQueue();
+                if (ShouldCancel) return;
             }
 
             Logger.Log("Patch process completed");
@@ -121,7 +122,8 @@ namespace SolviLix.AppManagement.Update
                     _buildInfo.PatchPath.ToVersion);
                 
                 Logger.Log("Update dir name to: " + finalDir);
-                Directory.Move(_buildInfo.LocalInstallDir, finalDir);
+                if (Path.GetFullPath(_buildInfo.LocalInstallDir) != Path.GetFullPath(finalDir))
+                    Directory.Move(_buildInfo.LocalInstallDir, finalDir);
 
                 _buildInfo.LocalInstallDir = finalDir;
 
