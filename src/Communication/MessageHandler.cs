@@ -15,6 +15,7 @@ namespace SolviLix.Communication
     public class MessageHandler
     {
         private readonly HttpListener _listener = new();
+        private readonly object _answering = new();
         private ProcessManager? _processManager;
 
         public MessageHandler(string prefix)
@@ -41,16 +42,19 @@ namespace SolviLix.Communication
                     break;
                 }
 
-                Answer(context);
+                lock (_answering)
+                    Answer(context);
             }
 
             Logger.Log("Message handler stopped");
         }
 
+        /// <summary>Ends Listen once the message being answered has its answer.</summary>
         public void Stop()
         {
-            if (_listener.IsListening)
-                _listener.Stop();
+            lock (_answering)
+                if (_listener.IsListening)
+                    _listener.Stop();
         }
 
         private void Answer(HttpListenerContext context)
@@ -70,8 +74,7 @@ namespace SolviLix.Communication
 
             context.Response.StatusCode = answer == null ? 404 : 200;
             context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer == null ? "" : JsonConvert.SerializeObject(answer)));
-            context.Response.Close();
+            context.Response.Close(Encoding.UTF8.GetBytes(answer == null ? "" : JsonConvert.SerializeObject(answer)), true);
         }
 
         private object? Dispatch(string name, string body)
