@@ -420,7 +420,7 @@ public class ProcessManager
 
         if (ProcessStatus.ActiveProcessStatus == EHelperProcessStatus.Canceled)
             OnProcessFinished();
-        else if (ProcessStatus.ProcessCompleted)
+        else if (ProcessStatus.ProcessCompleted && ProcessStatus.ActiveProcessStatus != EHelperProcessStatus.Failed)
         {
             var result =
                 new HelperProcessStatus(true, EHelperProcessStatus.Download, "Download successful");

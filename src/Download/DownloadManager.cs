@@ -273,6 +273,7 @@ namespace SolviLix.AppManagement.Download
             else
             {
                 Logger.LogError("Continue Download failed -> Did not find an Download Info file");
+                OnProcessFinished(HelperProcessStatus.Failed(EHelperProcessStatus.DownloadingFailed));
             }
         }
 

@@ -100,15 +100,19 @@ namespace FwESI_Install_Helper.Tests
         }
 
         [Fact]
-        public void DownloadWithoutWebUrlFails()
+        public void DownloadWithoutWebUrlOrContinuationWithoutDownloadInfoFails()
         {
             var processManager = NewProcessManager();
 
             Assert.True(processManager.StartDownload(Build("", Path.Combine(TempDir(), "install"))));
             WaitFor(processManager);
-
             Assert.Equal(EHelperProcessStatus.Failed, processManager.ProcessStatus.ActiveProcessStatus);
             Assert.Equal("DownloadingFailed", processManager.ProcessStatus.Msg);
+
+            Assert.True(processManager.ContinueDownload(Build("", TempDir())));
+            WaitFor(processManager);
+            Assert.Equal(EHelperProcessStatus.Failed, processManager.ProcessStatus.ActiveProcessStatus);
+            Assert.True(processManager.ProcessStatus.ProcessCompleted);
         }
 
         [Fact]
