@@ -220,6 +220,7 @@ namespace SolviLix.AppManagement.Download
 					throw;
 				}
 
+				File.Delete(filePath + ".zs"); // the part saved when the download was paused
 				_fileInfo.CompressionFinished = true;
 				return;
 			}

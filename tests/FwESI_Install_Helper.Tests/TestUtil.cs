@@ -54,7 +54,7 @@ namespace FwESI_Install_Helper.Tests
         {
             return Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories)
                 .Select(file => Path.GetRelativePath(dir, file).Replace('\\', '/'))
-                .Where(path => path is not ("fwesi_manifest.json" or "fwesi_signatures.json") && !path.EndsWith(".zs"))
+                .Where(path => path is not ("fwesi_manifest.json" or "fwesi_signatures.json"))
                 .ToDictionary(path => path, path => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, path))));
         }
 
