@@ -167,8 +167,9 @@ namespace FwESI_Install_Helper.Tests
             WaitFor(processManager);
 
             Assert.True(processManager.ProcessStatus.ProcessCompleted);
-            Until(() => Directory.Exists(Path.Combine(_backend.Root, stored)) && ReadFiles(Path.Combine(_backend.Root, stored)).Count == 2);
-            Assert.Equal(ReadFiles(request.SourceDir), ReadFiles(Path.Combine(_backend.Root, stored)));
+            string storedDir = Path.Combine(_backend.Root, stored);
+            var expected = ReadFiles(request.SourceDir);
+            Until(() => Directory.Exists(storedDir) && ReadFiles(storedDir).OrderBy(f => f.Key).SequenceEqual(expected.OrderBy(f => f.Key)));
         }
 
         [Fact]
@@ -182,8 +183,8 @@ namespace FwESI_Install_Helper.Tests
             Assert.True(processManager.StartFileUpload(new UploadFileRequest { Token = Token, SourcePath = Path.Combine(dir, "notes.txt"), DestinationPath = "docs/latest" }));
             WaitFor(processManager);
 
-            Until(() => File.Exists(Path.Combine(_backend.Root, "pdb/pdb-1.0/game.pdb")) && File.Exists(Path.Combine(_backend.Root, "docs/latest/notes.txt")));
-            Assert.Equal("notes", File.ReadAllText(Path.Combine(_backend.Root, "docs/latest/notes.txt")));
+            string pdb = Path.Combine(_backend.Root, "pdb/pdb-1.0/game.pdb"), notes = Path.Combine(_backend.Root, "docs/latest/notes.txt");
+            Until(() => File.Exists(pdb) && File.ReadAllText(pdb) == "symbols" && File.Exists(notes) && File.ReadAllText(notes) == "notes");
         }
     }
 }

@@ -15,9 +15,17 @@ namespace FwESI_Install_Helper.Tests
 
         public static ProcessManager NewProcessManager() => new(new MessageHandler("http://localhost:5005/"));
 
+        private static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "fwesi-tests");
+
+        static TestUtil()
+        {
+            // what the last run left behind
+            if (Directory.Exists(TestRoot)) Directory.Delete(TestRoot, true);
+        }
+
         public static string TempDir()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "fwesi-test-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(TestRoot, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
