@@ -85,10 +85,10 @@ namespace FwESI_Install_Helper.Tests
             return JsonConvert.DeserializeObject<Manifest>(processManager.ProcessStatus.Content!)!;
         }
 
-        /// <summary>Compresses dir through the helper as a build into targetDir, as the release tooling does.</summary>
-        public static void Compress(ProcessManager processManager, string dir, string targetDir, string version)
+        /// <summary>Compresses dir through the helper into targetDir, by its own metadata where no manifest is given, as the release tooling does.</summary>
+        public static void Compress(ProcessManager processManager, string dir, string targetDir, string? version, Manifest? manifest = null)
         {
-            var manifest = Metadata(processManager, new MetadataRequest { DirPath = dir, Version = version });
+            manifest ??= Metadata(processManager, new MetadataRequest { DirPath = dir, Version = version });
             Assert.True(processManager.StartCompressDir(new CompressionRequest { SourceDir = dir, TargetDir = targetDir, Manifest = manifest, Version = version }));
             WaitFor(processManager);
         }

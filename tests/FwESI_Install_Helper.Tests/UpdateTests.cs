@@ -41,8 +41,7 @@ namespace FwESI_Install_Helper.Tests
             WaitFor(_processManager);
             string downloadPath = $"{_prefix}/patch/{toVersion}";
             var manifest = Newtonsoft.Json.JsonConvert.DeserializeObject<Manifest>(_processManager.ProcessStatus.Content!)!;
-            Assert.True(_processManager.StartCompressDir(new CompressionRequest { SourceDir = patchDir, TargetDir = Path.Combine(_backend.Root, downloadPath), Manifest = manifest }));
-            WaitFor(_processManager);
+            Compress(_processManager, patchDir, Path.Combine(_backend.Root, downloadPath), null, manifest);
             return new FwesiPatch { DownloadPath = downloadPath };
         }
 
