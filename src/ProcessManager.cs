@@ -77,6 +77,7 @@ public class ProcessManager
             Logger.Log("Start Patch Process");
 
             if (buildInfo.PatchPath.InitialVersion != null &&
+                new SoftwareVersion(buildInfo.PatchPath.InitialVersion.Version) == new SoftwareVersion(buildInfo.PatchPath.ToVersion) &&
                 Directory.Exists(buildInfo.LocalInstallDir))
                 Directory.Delete(buildInfo.LocalInstallDir, true);
 
@@ -184,6 +185,7 @@ public class ProcessManager
 
         backgroundWorker = new BackgroundWorker();
         backgroundWorker.DoWork += BackgroundCompressDir;
+        backgroundWorker.RunWorkerCompleted += BackgroundWorkerOnCompleted;
         backgroundWorker.RunWorkerAsync(request);
         return true;
     }
@@ -219,6 +221,7 @@ public class ProcessManager
 
         backgroundWorker = new BackgroundWorker();
         backgroundWorker.DoWork += BackgroundUpload;
+        backgroundWorker.RunWorkerCompleted += BackgroundWorkerOnCompleted;
         backgroundWorker.RunWorkerAsync(request);
         return true;
     }
@@ -236,6 +239,7 @@ public class ProcessManager
 
         backgroundWorker = new BackgroundWorker();
         backgroundWorker.DoWork += BackgroundFileUpload;
+        backgroundWorker.RunWorkerCompleted += BackgroundWorkerOnCompleted;
         backgroundWorker.RunWorkerAsync(request);
         return true;
     }
@@ -272,7 +276,9 @@ public class ProcessManager
         
         manager.UploadDirToServer(request.SourceDir, request.IsPatch, request.Version, request.IsBuild, request.FromVersion, request.ToVersion, request.IsNightly, request.DownloadPath, request.IsPdb);
         
-        var result = new HelperProcessStatus(true, EHelperProcessStatus.Upload, "Upload successful");
+        var result = ProcessStatus.ActiveProcessStatus == EHelperProcessStatus.Failed
+            ? new HelperProcessStatus(true, EHelperProcessStatus.Failed, ProcessStatus.Msg)
+            : new HelperProcessStatus(true, EHelperProcessStatus.Upload, "Upload successful");
         
         ActiveManagerOnProcessFinished(this, result);
     }
@@ -291,7 +297,9 @@ public class ProcessManager
         
         manager.UploadFileToServer(request.SourcePath, request.DestinationPath);
         
-        var result = new HelperProcessStatus(true, EHelperProcessStatus.Upload, "Upload successful");
+        var result = ProcessStatus.ActiveProcessStatus == EHelperProcessStatus.Failed
+            ? new HelperProcessStatus(true, EHelperProcessStatus.Failed, ProcessStatus.Msg)
+            : new HelperProcessStatus(true, EHelperProcessStatus.Upload, "Upload successful");
         
         ActiveManagerOnProcessFinished(this, result);
     }
@@ -367,6 +375,15 @@ public class ProcessManager
         ActiveManagerOnProcessFinished(this, result);
     }
 
+    /// <summary>A job whose source can't be read throws; it ends failed instead of staying active.</summary>
+    private void BackgroundWorkerOnCompleted(object? sender, RunWorkerCompletedEventArgs e)
+    {
+        if (e.Error == null) return;
+
+        Logger.LogError(e.Error.ToString());
+        ActiveManagerOnProcessFinished(this, HelperProcessStatus.Failed(ProcessStatus.ActiveProcessStatus));
+    }
+
     private void BackgroundDownload(object? sender, DoWorkEventArgs e)
     {
         if (e.Argument is not BuildInfo info)
@@ -436,6 +453,7 @@ public class ProcessManager
         var manager = new SolviLix.AppManagement.Update.UpdateManager(this, patchPath.Token);
         SetActiveProcess(manager);
         InitiateNewProcess(EHelperProcessStatus.Idle);
+        manager.ProcessFailed += ActiveManagerOnProcessFailed;
 
         manager.StartPatch(patchPath);
         if (manager.ShouldCancel)
@@ -445,7 +463,9 @@ public class ProcessManager
             return;
         }
 
-        var result = new HelperProcessStatus(true, EHelperProcessStatus.Idle, "Update successful");
+        var result = ProcessStatus.ActiveProcessStatus == EHelperProcessStatus.ApplyPatchFailed
+            ? new HelperProcessStatus(true, EHelperProcessStatus.ApplyPatchFailed, ProcessStatus.Msg)
+            : new HelperProcessStatus(true, EHelperProcessStatus.Idle, "Update successful");
 
         ActiveManagerOnProcessFinished(this, result);
     }

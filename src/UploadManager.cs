@@ -94,19 +94,20 @@ namespace SolviLix.AppManagement
                 request.AddQueryParameter("DownloadPath", downloadPath);
             }
 
+            var uploads = new List<Task>();
             for (int a = 0; a < threadCount; a++)
             {
                 UploadThread ut = new UploadThread(a, request, sourceDir, this, isPdb: isPdb);
-                System.Threading.Thread thread = new System.Threading.Thread(ut.ThreadProc);
-                thread.Start();
+                uploads.Add(ut.ThreadProc());
             }
 
-            while (FileStack.IsEmpty == false)
+            while (uploads.Any(upload => !upload.IsCompleted))
             {
                 UpdateProgress();
                 System.Threading.Thread.Sleep(100);
             }
             
+            if (UploadFailed(uploads)) return;
             Logger.Log("Dir Upload complete");
             OnProcessFinished(new HelperProcessStatus(true, EHelperProcessStatus.Upload, "Dir Upload complete"));
         }
@@ -132,17 +133,28 @@ namespace SolviLix.AppManagement
             request.AddQueryParameter("path", newDestinationPath);
 
             UploadThread ut = new UploadThread(newSourcePath, request, this);
-            System.Threading.Thread thread = new System.Threading.Thread(ut.ThreadProc);
-            thread.Start();
+            Task upload = ut.ThreadProc();
 
-            while (FileStack.IsEmpty == false)
+            while (!upload.IsCompleted)
             {
                 UpdateProgress();
                 System.Threading.Thread.Sleep(100);
             }
             
+            if (UploadFailed(new[] { upload })) return;
             Logger.Log("File Upload complete");
             OnProcessFinished(new HelperProcessStatus(true, EHelperProcessStatus.Upload, "File Upload complete"));
+        }
+
+        /// <summary>Raises ProcessFailed where one of the finished uploads failed.</summary>
+        private bool UploadFailed(IEnumerable<Task> uploads)
+        {
+            var failed = uploads.FirstOrDefault(upload => upload.IsFaulted);
+            if (failed == null) return false;
+
+            Logger.LogError("Upload failed: " + failed.Exception!.InnerException!.Message);
+            OnProcessFailed(HelperProcessStatus.Failed(EHelperProcessStatus.Upload));
+            return true;
         }
 
         private void UpdateProgress()

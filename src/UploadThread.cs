@@ -32,7 +32,7 @@ namespace SolviLix.AppManagement {
             _singleFile = true;
         }
 
-        public async void ThreadProc()
+        public async Task ThreadProc()
         {
             while (!_uploadManager.FileStack.IsEmpty)
             {
@@ -83,7 +83,9 @@ namespace SolviLix.AppManagement {
                     _restRequest.Files.Clear();
                     _restRequest.Files.Add(uploadFileRequest);
 
-                    await client.ExecuteAsync(_restRequest);
+                    var response = await client.ExecuteAsync(_restRequest);
+                    if (!response.IsSuccessful)
+                        throw new HttpRequestException("Upload of " + _filePath + " failed: " + (response.ErrorMessage ?? response.StatusCode.ToString()));
                 }
             }
         }

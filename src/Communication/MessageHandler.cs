@@ -43,7 +43,16 @@ namespace SolviLix.Communication
                 }
 
                 lock (_answering)
-                    Answer(context);
+                {
+                    try
+                    {
+                        Answer(context);
+                    }
+                    catch (HttpListenerException e)
+                    {
+                        Logger.LogError("The caller left before its answer: " + e.Message);
+                    }
+                }
             }
 
             Logger.Log("Message handler stopped");
@@ -59,6 +68,14 @@ namespace SolviLix.Communication
 
         private void Answer(HttpListenerContext context)
         {
+            if (context.Request.Headers["Origin"] != null || context.Request.Headers["Sec-Fetch-Site"] != null)
+            {
+                // a browser sends these for the web page that makes the request; web pages may not control the helper
+                context.Response.StatusCode = 403;
+                context.Response.Close();
+                return;
+            }
+
             string name = context.Request.Url!.AbsolutePath.Trim('/');
             string body = new StreamReader(context.Request.InputStream).ReadToEnd();
             object? answer;

@@ -114,6 +114,7 @@ namespace SolviLix.AppManagement.Download
             _freeSpace = freeSpace;
             ShouldCancel = false;
             ShouldPause = false;
+            TaskFinished = null; // what an earlier paused or cancelled download left subscribed
 
             BytesWrittenArray = new long[1];
 
@@ -176,6 +177,7 @@ namespace SolviLix.AppManagement.Download
             _targetDir = targetDir;
             ShouldCancel = false;
             ShouldPause = false;
+            TaskFinished = null;
 
             BytesWrittenArray = new long[UsedThreadCount];
 
@@ -450,7 +452,7 @@ namespace SolviLix.AppManagement.Download
             float previousSpeed = 0;
             Stopwatch speedWatch = Stopwatch.StartNew();
 
-            while (!ShouldCancel)
+            while (true)
             {
                 bytesWritten = CountBytesWrittenArray();
                 progress = (float)bytesWritten / DownloadInfo.TotalSize;

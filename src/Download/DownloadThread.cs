@@ -98,6 +98,9 @@ namespace SolviLix.AppManagement.Download
 					Logger.LogError("Download Exception: " + wException);
 					Logger.LogError(Id + ": written: " + _bytesWritten + " " + wException.Message + " Link: " +
 					                currentFileUrl);
+					_fileInfo.BytesWritten = 0;
+					_downloadManager.FileStack.Push(_fileInfo);
+					continue;
 				}
 
 				if (!_downloadManager.IsAllowedToRun)
@@ -153,6 +156,9 @@ namespace SolviLix.AppManagement.Download
 
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
+						if (_bytesWritten > 0) // resumed: the part saved when the download was paused comes first
+							memoryStream.Write(File.ReadAllBytes(filePath));
+
                         Logger.Log(Id + ": Receiving stream 3... and save to: " + filePath);
                         while (_downloadManager.IsAllowedToRun)
 						{
@@ -189,7 +195,9 @@ namespace SolviLix.AppManagement.Download
 				}
 			};
 
-			client.Execute(request);
+			var answer = client.Execute(request);
+			if (!answer.IsSuccessful)
+				throw new HttpRequestException("Download failed: " + (answer.ErrorMessage ?? answer.StatusCode.ToString()));
 		}
 
         private void WriteFileToDisk(MemoryStream memoryStream, string filePath)

@@ -31,6 +31,7 @@ namespace SolviLix.AppManagement.Update
         private FwesiPatch _activePatch;
 
         private bool _firstDownloadFinished;
+        private bool _patchFailed;
 
         public UpdateManager(ProcessManager processManager, string buildToken) : base(processManager)
         {
@@ -70,7 +71,7 @@ namespace SolviLix.AppManagement.Update
             {
                 Logger.Log("Start Patch Download to " + _localPatchDir);
                 StartNextPatchFromPatchQueue();
-                if (ShouldCancel) return;
+                if (ShouldCancel || _patchFailed) return;
             }
 
             Logger.Log("Patch process completed");
@@ -141,6 +142,7 @@ namespace SolviLix.AppManagement.Update
                     {
                         Directory.Delete(_localPatchDir, true);
                     }
+                    _patchFailed = true;
                     OnProcessFailed(new HelperProcessStatus(true, EHelperProcessStatus.ApplyPatchFailed, "Something went wrong"));
                     return;
                 }

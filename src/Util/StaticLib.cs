@@ -74,7 +74,14 @@ namespace SolviLix.Util
         public static Manifest? LoadManifest(string path)
         {
             if (!File.Exists(path)) return null;
-            return JsonConvert.DeserializeObject<Manifest>(File.ReadAllText(path));
+            try
+            {
+                return JsonConvert.DeserializeObject<Manifest>(File.ReadAllText(path));
+            }
+            catch (JsonException)
+            {
+                return null; // not a manifest
+            }
         }
     }
 }

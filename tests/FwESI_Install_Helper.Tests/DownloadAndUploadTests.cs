@@ -85,6 +85,28 @@ namespace FwESI_Install_Helper.Tests
         }
 
         [Fact]
+        public void FilesMissingOrDamagedOnTheServerAreDownloadedAgainUntilTheyAreThere()
+        {
+            var processManager = NewProcessManager();
+            string source = MakeFiles(TempDir(), ("a.txt", "alpha"), ("sub/b.txt", "beta"), ("sub/c.txt", "gamma"));
+            _backend.Publish(processManager, source, "late");
+            string published = Path.Combine(_backend.Root, "late", "sub"), kept = TempDir();
+            File.Move(Path.Combine(published, "b.txt.zs"), Path.Combine(kept, "b.txt.zs"));
+            File.Copy(Path.Combine(published, "c.txt.zs"), Path.Combine(kept, "c.txt.zs"));
+            File.WriteAllText(Path.Combine(published, "c.txt.zs"), "not zstd");
+            var build = Build("late", Path.Combine(TempDir(), "install"));
+            build.ThreadAmount = 3; // one for each file
+
+            Assert.True(processManager.StartDownload(build));
+            Until(() => File.Exists(Path.Combine(build.LocalInstallDir!, "a.txt")));
+            foreach (string file in Directory.GetFiles(kept))
+                File.Copy(file, Path.Combine(published, Path.GetFileName(file)), true);
+            WaitFor(processManager);
+            Assert.Equal("Download successful", processManager.ProcessStatus.Msg);
+            Assert.Equal(ReadFiles(source), ReadFiles(build.LocalInstallDir!));
+        }
+
+        [Fact]
         public void CancelledDownloadRemovesTheInstallFolder()
         {
             var processManager = NewProcessManager();
@@ -166,10 +188,8 @@ namespace FwESI_Install_Helper.Tests
             Assert.True(processManager.StartUpload(request));
             WaitFor(processManager);
 
-            Assert.True(processManager.ProcessStatus.ProcessCompleted);
-            string storedDir = Path.Combine(_backend.Root, stored);
-            var expected = ReadFiles(request.SourceDir);
-            Until(() => Directory.Exists(storedDir) && ReadFiles(storedDir).OrderBy(f => f.Key).SequenceEqual(expected.OrderBy(f => f.Key)));
+            Assert.Equal("Upload successful", processManager.ProcessStatus.Msg);
+            Assert.Equal(ReadFiles(request.SourceDir), ReadFiles(Path.Combine(_backend.Root, stored)));
         }
 
         [Fact]
@@ -183,8 +203,36 @@ namespace FwESI_Install_Helper.Tests
             Assert.True(processManager.StartFileUpload(new UploadFileRequest { Token = Token, SourcePath = Path.Combine(dir, "notes.txt"), DestinationPath = "docs/latest" }));
             WaitFor(processManager);
 
-            string pdb = Path.Combine(_backend.Root, "pdb/pdb-1.0/game.pdb"), notes = Path.Combine(_backend.Root, "docs/latest/notes.txt");
-            Until(() => File.Exists(pdb) && File.ReadAllText(pdb) == "symbols" && File.Exists(notes) && File.ReadAllText(notes) == "notes");
+            Assert.Equal("symbols", File.ReadAllText(Path.Combine(_backend.Root, "pdb/pdb-1.0/game.pdb")));
+            Assert.Equal("notes", File.ReadAllText(Path.Combine(_backend.Root, "docs/latest/notes.txt")));
+        }
+
+        [Fact]
+        public void UploadOfAMissingSourceOrToAnUnreachableServerFails()
+        {
+            var processManager = NewProcessManager();
+            Assert.True(processManager.StartUpload(new UploadRequest { Token = Token, SourceDir = Path.Combine(TempDir(), "missing"), Version = "unsent" }));
+            Until(() => processManager.ProcessStatus.ProcessCompleted);
+            Assert.Equal(EHelperProcessStatus.Failed, processManager.ProcessStatus.ActiveProcessStatus);
+
+            Assert.True(processManager.StartFileUpload(new UploadFileRequest { Token = Token, SourcePath = Path.Combine(TempDir(), "missing.txt"), DestinationPath = "docs" }));
+            WaitFor(processManager);
+            Assert.Equal(EHelperProcessStatus.Failed, processManager.ProcessStatus.ActiveProcessStatus);
+
+            string backendUrl = Environment.GetEnvironmentVariable("FWESI_UPLOAD_URL")!;
+            Environment.SetEnvironmentVariable("FWESI_UPLOAD_URL", "http://127.0.0.1:1"); // nothing listens there
+            try
+            {
+                Assert.True(processManager.StartUpload(new UploadRequest { Token = Token, SourceDir = MakeFiles(TempDir(), ("a.txt", "alpha")), Version = "unsent" }));
+                WaitFor(processManager);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FWESI_UPLOAD_URL", backendUrl);
+            }
+
+            Assert.Equal(EHelperProcessStatus.Failed, processManager.ProcessStatus.ActiveProcessStatus);
+            Assert.True(processManager.ProcessStatus.ProcessCompleted);
         }
     }
 }

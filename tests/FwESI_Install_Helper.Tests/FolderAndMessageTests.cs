@@ -37,7 +37,8 @@ namespace FwESI_Install_Helper.Tests
         {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
-            string prefix = $"http://localhost:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            int portNumber = ((IPEndPoint)port.LocalEndpoint).Port;
+            string prefix = $"http://localhost:{portNumber}/";
             port.Stop();
             var messageHandler = new MessageHandler(prefix);
             var processManager = new ProcessManager(messageHandler);
@@ -54,6 +55,12 @@ namespace FwESI_Install_Helper.Tests
             var unreadable = await client.PostAsync("StartDownload", new StringContent("{not json"));
             Assert.Equal("{\"StatusCode\":\"Error\"}", await unreadable.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("NoSuchMember", null)).StatusCode);
+
+            // a caller that leaves before its body is sent, then a web page: the helper goes on answering
+            using (var leaving = new TcpClient("localhost", portNumber))
+                leaving.GetStream().Write("POST /ProcessStatus HTTP/1.1\r\nHost: localhost\r\nContent-Length: 100\r\n\r\n{"u8);
+            var fromPage = new HttpRequestMessage(HttpMethod.Post, "CancelActiveProcess") { Headers = { { "Origin", "http://example.org" } } };
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync(fromPage)).StatusCode);
 
             await client.PostAsync("QuitAfterProcessFinished", new StringContent("true"));
             await client.PostAsync("StartMetadataCreation", new StringContent($"{{\"DirPath\":\"{source}\"}}"));

@@ -79,6 +79,11 @@ namespace FwESI_Install_Helper.Tests
             }
 
             Assert.True(File.Exists(Path.Combine(target, "fwesi_signatures.json")));
+
+            // a source folder without the manifest's files
+            Assert.True(processManager.StartCompressDir(new CompressionRequest { SourceDir = TempDir(), TargetDir = TempDir(), Manifest = manifest }));
+            Until(() => processManager.ProcessStatus.ProcessCompleted);
+            Assert.Equal(EHelperProcessStatus.Failed, processManager.ProcessStatus.ActiveProcessStatus);
         }
 
         [Fact]

@@ -71,6 +71,20 @@ namespace FwESI_Install_Helper.Tests
         public void InitialVersionOtherThanTheTargetIsRefused()
         {
             Assert.False(Install(new FwesiPatchPath { InitialVersion = new() { Version = "1.0.0", DownloadPath = _prefix + "/1.0.0" }, ToVersion = "1.1.0" }));
+            Assert.Equal(ReadFiles(_v1), ReadFiles(Path.Combine(_games, "1.0.0")));
+        }
+
+        [Fact]
+        public void PatchThatCannotBeAppliedEndsTheUpdateFailed()
+        {
+            MakeFiles(Path.Combine(_backend.Root, _prefix, "broken"), ("fwesi_manifest.json", "not a manifest"));
+            var patches = new List<FwesiPatch> { new() { DownloadPath = _prefix + "/broken" }, PublishPatch(_v1, _v2, "1.1.0") };
+
+            Assert.True(Install(new FwesiPatchPath { ToVersion = "1.1.0", Patches = patches }));
+
+            Assert.Equal(EHelperProcessStatus.ApplyPatchFailed, _processManager.ProcessStatus.ActiveProcessStatus);
+            Assert.True(_processManager.ProcessStatus.ProcessCompleted);
+            Assert.Equal(ReadFiles(_v1), ReadFiles(Directory.GetDirectories(_games).Single()));
         }
 
         [Fact]
