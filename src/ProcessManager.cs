@@ -363,7 +363,7 @@ public class ProcessManager
         if (e.Argument is not CompressionRequest request) return;
 
         Logger.Log("Starting to compress dir");
-        var manager = new Zstd.Net.CompressionManager(this);
+        var manager = new Zstandard.Net.CompressionManager(this);
         SetActiveProcess(manager);
         InitiateNewProcess(EHelperProcessStatus.Compress);
         manager.ProcessUpdate += ActiveManagerOnProcessUpdate;

@@ -3,9 +3,8 @@ using Newtonsoft.Json;
 using SharedLib.Data;
 using SharedLib.Data.WebHelper;
 using SolviLix.AppManagement;
-using Zstandard.Net;
 
-namespace Zstd.Net
+namespace Zstandard.Net
 {
     /// <summary>Compresses the files of a build or patch folder with Zstandard, as the download expects them.</summary>
     public class CompressionManager : SubProcessManager

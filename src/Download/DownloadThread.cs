@@ -4,7 +4,6 @@ using RestSharp.Authenticators;
 using SharedLib.Data.WebHelper;
 using System.IO.Compression;
 using Util;
-using Zstd.Net;
 using Zstandard.Net;
 using Directory = System.IO.Directory;
 using Path = System.IO.Path;
