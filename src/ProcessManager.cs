@@ -393,7 +393,7 @@ public class ProcessManager
         }
 
         var manager =
-            new SolviLix.AppManagement.Download.DownloadManager(this, info.Token, info.ThreadAmount ?? 2);
+            new SolviLix.AppManagement.Download.DownloadManager(this, info.Token, info.ThreadAmount ?? SolviLix.AppManagement.Download.DownloadManager.DefaultThreadAmount);
         SetActiveProcess(manager);
         InitiateNewProcess(EHelperProcessStatus.Download);
 
@@ -428,7 +428,7 @@ public class ProcessManager
         }
 
         var manager =
-            new SolviLix.AppManagement.Download.DownloadManager(this, info.Token, info.ThreadAmount ?? 2);
+            new SolviLix.AppManagement.Download.DownloadManager(this, info.Token, info.ThreadAmount ?? SolviLix.AppManagement.Download.DownloadManager.DefaultThreadAmount);
         SetActiveProcess(manager);
         InitiateNewProcess(EHelperProcessStatus.Download);
 

@@ -60,7 +60,7 @@ namespace SolviLix.AppManagement.Update
             _patchManager.ProcessStarted += PatchManagerOnProcessStarted;
             _patchManager.ProcessUpdate += PatchManagerOnProcessUpdate;
             _patchManager.ProcessFinished += PatchManagerOnProcessFinished;
-            _downloadManager = new DownloadManager(ProcessManager, _token, buildInfo.ThreadAmount ?? 2);
+            _downloadManager = new DownloadManager(ProcessManager, _token, buildInfo.ThreadAmount ?? DownloadManager.DefaultThreadAmount);
 
             _downloadManager.ProcessStarted += DownloadManagerOnProcessStarted;
             _downloadManager.ProcessUpdate += DownloadManagerOnProcessUpdate;
