@@ -169,7 +169,7 @@ namespace SolviLix.AppManagement
             // check progress
             if (stopWatch.ElapsedMilliseconds > 500)
             {
-                float progress = (float)totalBytesWritten / (float)totalUploadSize;
+                float progress = (float)totalBytesWritten / totalUploadSize;
 
                 string bytesDone = "";
                 string bytesTotal = "";

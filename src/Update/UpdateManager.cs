@@ -175,7 +175,7 @@ namespace SolviLix.AppManagement.Update
                     }
                 };
 
-                var response = client.DownloadData(request);
+                client.DownloadData(request);
                 writer.Close();
                 writer.Dispose();
                 Logger.Log("Downloaded mani: " + tempFile);
