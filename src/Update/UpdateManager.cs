@@ -221,8 +221,8 @@ namespace SolviLix.AppManagement.Update
                 _downloadManager.Cancel();
             }
 
-            if (Directory.Exists(_localPatchDir))
-                Directory.Delete(_localPatchDir, true);
+            if (Directory.Exists(_localPatchDir)) // the download threads may still be writing into it
+                SolviLix.Util.StaticLib.TryDeleteDirectory(_localPatchDir, 10, 30);
             return true;
         }
 
