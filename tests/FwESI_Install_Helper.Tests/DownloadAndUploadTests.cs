@@ -100,7 +100,7 @@ namespace FwESI_Install_Helper.Tests
             Assert.True(processManager.StartDownload(build));
             Until(() => File.Exists(Path.Combine(build.LocalInstallDir!, "a.txt")));
             foreach (string file in Directory.GetFiles(kept))
-                File.Copy(file, Path.Combine(published, Path.GetFileName(file)), true);
+                File.Move(file, Path.Combine(published, Path.GetFileName(file)), true); // a rename: the stand-in may be reading the file
             WaitFor(processManager);
             Assert.Equal("Download successful", processManager.ProcessStatus.Msg);
             Assert.Equal(ReadFiles(source), ReadFiles(build.LocalInstallDir!));
